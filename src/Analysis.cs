@@ -10,6 +10,20 @@ using System.Collections.Generic;
 
 namespace RouteOptimizer
 {
+    /// <summary>
+    /// Why a delivery-starved slot is empty. The census names some causes by what it sees (a full
+    /// station, room for more, no assignment, a manual collector switch); those names stand for the
+    /// same values as the ones the advice is written for.
+    /// </summary>
+    public enum DryCause
+    {
+        MakeMore, RaiseMax, TripTooLong, NotDispatched, MoreShips, CollectorsOff, DeliverySlow,
+        RoomForMore = RaiseMax, StationFull = TripTooLong, AssignmentNotMade = NotDispatched, Manual = CollectorsOff,
+    }
+
+    /// <summary>What bounds a supplier's shipping: not known yet, its throughput, or its ILS.</summary>
+    public enum SupplyLimit { Unknown, Throughput, Ils }
+
     /// <summary>Why a delivery-starved slot is empty, in the terms the game lets you act on.</summary>
     public static class DryCauses
     {
