@@ -11,7 +11,7 @@ namespace RouteOptimizer
     /// The plug-in: keeps the settings, runs the census and the queued actions each frame, draws
     /// the window, and keeps the mod's records in a file beside each save.
     /// </summary>
-    [BepInPlugin(Guid, "Route Optimizer", "1.0.0")]
+    [BepInPlugin(Guid, "Route Optimizer", "1.0.0"), HarmonyPatch]
     public class Plugin : BaseUnityPlugin
     {
         public const string Guid = "routeoptimizer";
