@@ -159,7 +159,7 @@ namespace RouteOptimizer
         /// Clamped at 0.5 so screen sizes divided by it stay bounded; a UiScale of 0.2 is used as
         /// 0.5.
         /// </summary>
-        private static float Scale
+        internal static float Scale
         {
             get { return Mathf.Max(0.5f, Plugin.UiScale); }
         }

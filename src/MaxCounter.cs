@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace RouteOptimizer
@@ -42,8 +43,9 @@ namespace RouteOptimizer
             {
                 int index = factories.Peek();
                 var system = index >= 0 && index < data.factories.Length ? data.factories[index]?.factorySystem : null;
+                int end = system == null ? 0 : Math.Min(system.assemblerCursor, system.assemblerPool.Length);
                 if (sums == null) sums = new Dictionary<int, double>();
-                for (; system != null && cursor < system.assemblerCursor && cursor < system.assemblerPool.Length && budget > 0; cursor++, budget--)
+                for (; cursor < end && budget > 0; cursor++, budget--)
                 {
                     var a = system.assemblerPool[cursor];
                     if (a.id != cursor || a.recipeId <= 0 || a.products == null || a.timeSpend <= 0) continue;
@@ -55,7 +57,7 @@ namespace RouteOptimizer
                             sums[a.products[j]] = have + a.productCounts[j] * 3600.0 / a.timeSpend * a.speed / 10000.0;
                         }
                 }
-                if (system != null && cursor < system.assemblerCursor && cursor < system.assemblerPool.Length) return;
+                if (cursor < end) return;
                 foreach (int item in items)
                 {
                     // A factory without producers of the item keeps no count, so the game's figure stays.

@@ -60,16 +60,12 @@ namespace RouteOptimizer
 
         void OnGUI()
         {
-            // A click on our panels is used here, so the game does not also take it.
+            // A click on our panels is used after they are drawn, so the game does not also take it.
             var e = Event.current;
-            if (e.type == EventType.MouseDown)
-            {
-                var scale = Mathf.Max(0.5f, UiScale);
-                var m = e.mousePosition / scale;
-                foreach (var r in IlsWindow.ActiveRects())
-                    if (r.Contains(m)) { IlsWindow.DrawRoot(); e.Use(); return; }
-            }
+            bool ours = e.type == EventType.MouseDown &&
+                IlsWindow.ActiveRects().Exists(r => r.Contains(e.mousePosition / IlsWindow.Scale));
             IlsWindow.DrawRoot();
+            if (ours) e.Use();
         }
 
         static string BlockPath(string saveName)
