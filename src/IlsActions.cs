@@ -328,6 +328,7 @@ namespace RouteOptimizer
 		public static int SetLocalDemand(IEnumerable<StationSlot> slots)
 		{
 			int n = 0;
+			var changed = new HashSet<int>();
 			foreach (var s in slots)
 			{
 				var gs = GameMain.galaxy?.PlanetById(s.PlanetId);
@@ -344,10 +345,12 @@ namespace RouteOptimizer
 					ItemId = s.ItemId, PreviousLocal = st.localLogic
 				});
 				pt.SetStationStorage(s.StationId, s.Slot, st.itemId, st.max, ELogisticStorage.Demand, st.remoteLogic, null);
+				changed.Add(s.ItemId);
 				n++;
 			}
-			foreach (int i in slots.Select(s => s.ItemId).Distinct())
-				if (n > 0) IlsAlarm.FixApplied(i);
+			// Only items with a slot that was changed have their alarm quieted.
+			foreach (int i in changed)
+				IlsAlarm.FixApplied(i);
 			if (n > 0)
 			{
 				var msg = L.T($"Route Optimizer: {n} ILS set to receive locally",
