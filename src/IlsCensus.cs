@@ -201,6 +201,9 @@ namespace RouteOptimizer
         /// <summary>Clears everything, e.g. for a new game.</summary>
         public static void Reset()
         {
+            // A report still being built is waited for first, so it no longer reads the data
+            // cleared here or writes its baselines over those of the next game.
+            if (reportTask != null) Task.WaitAny(reportTask);
             // Everything the passes and the route review remember is dropped, including the pass
             // state, so the next Tick starts a fresh window and re-reads the production baselines.
             slots.Clear();
@@ -1351,6 +1354,9 @@ namespace RouteOptimizer
         /// </summary>
         public static void ApplyCollectorsOffMarks()
         {
+            // Called on the game thread: a report being built reads slots, so it is waited for
+            // before slots are removed.
+            if (reportTask != null) Task.WaitAny(reportTask);
             // Window slots last seen with collectors off that are now marked leave the census, so
             // the next report no longer counts them as starved.
             foreach (long key in slots
