@@ -222,7 +222,8 @@ namespace RouteOptimizer
             {
                 if (!open) Toggle();
                 // Raised is non-empty here because of the early return above, so the window opens
-                // on the first raised item.
+                // on the shortages tab at the first raised item.
+                tab = 0;
                 selectedItem = IlsAlarm.Raised[0].ItemId;
             }
             if (GUILayout.Button(snoozeLabel, GUILayout.Width(ButtonW(snoozeLabel))))
