@@ -26,6 +26,7 @@ namespace RouteOptimizer
         private static GUISkin skin;
         private static bool builtZh;
         private static readonly List<Texture2D> textures = new List<Texture2D>();
+        private static Font osFont;
 
         /// <summary>Button style for the choice that is currently in force.</summary>
         public static GUIStyle SelectedButton { get; private set; }
@@ -58,6 +59,13 @@ namespace RouteOptimizer
         {
             // Reads GUI.skin, which Unity allows only inside OnGUI. Skin must therefore first be
             // read from OnGUI.
+            // The skin copy, textures and OS font of an earlier build are destroyed first, so a
+            // language switch leaves none of them behind.
+            if (skin != null) Object.Destroy(skin);
+            foreach (var t in textures) Object.Destroy(t);
+            textures.Clear();
+            if (osFont != null) Object.Destroy(osFont);
+            osFont = null;
             skin = Object.Instantiate(GUI.skin);
             // Keeps the copied skin out of scene saving and out of UnloadUnusedAssets.
             skin.hideFlags = HideFlags.HideAndDontSave;
@@ -67,7 +75,7 @@ namespace RouteOptimizer
             builtZh = L.Zh;
             GameFont = FindGameFont();
             if (builtZh && !CanDrawChinese(GameFont))
-                GameFont = ChineseOsFont() ?? GameFont;
+                GameFont = (osFont = ChineseOsFont()) ?? GameFont;
             if (GameFont != null) skin.font = GameFont;
 
             skin.settings.cursorColor = Accent;
@@ -339,7 +347,8 @@ namespace RouteOptimizer
                     pixels[(h - 1 - top) * w + x] = colorAt(x, top, w, h);
             tex.SetPixels(pixels);
             tex.Apply();
-            // Kept referenced so the hidden textures stay reachable.
+            // Kept referenced so the hidden textures stay reachable until the next Build destroys
+            // them.
             textures.Add(tex);
             return tex;
         }

@@ -117,6 +117,7 @@ namespace RouteOptimizer
         /// OnGUI.
         /// </summary>
         private static GUIStyle wrap, small, warnSmall, title, done, listButton, listButtonSel, badge;
+        private static GUISkin stylesSkin;
         public static bool Open { get { return open; } }
 
         /// <summary>
@@ -195,8 +196,10 @@ namespace RouteOptimizer
 
         private static void EnsureStyles()
         {
-            // wrap is the guard for all styles, since they are built together in one pass.
-            if (wrap != null) return;
+            // wrap is the guard for all styles, since they are built together in one pass. They are
+            // built again once GameSkin has replaced the skin whose textures they copy.
+            if (wrap != null && stylesSkin == GUI.skin) return;
+            stylesSkin = GUI.skin;
             wrap = new GUIStyle(GUI.skin.label) { wordWrap = true };
             // One point smaller than the skin's label font, but never below 10.
             small = new GUIStyle(wrap) { fontSize = Mathf.Max(10, GUI.skin.label.fontSize - 1) };

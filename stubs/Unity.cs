@@ -13,6 +13,7 @@ namespace UnityEngine
         public string name = "";
         public HideFlags hideFlags;
         public static T Instantiate<T>(T original) where T : Object => (T)original.MemberwiseClone();
+        public static void Destroy(Object o) { }
         public static implicit operator bool(Object o) => !(o is null);
     }
     public enum HideFlags { None, HideAndDontSave = 61 }
