@@ -197,9 +197,11 @@ namespace RouteOptimizer
         private static void EnsureStyles()
         {
             // wrap is the guard for all styles, since they are built together in one pass. They are
-            // built again once GameSkin has replaced the skin whose textures they copy.
+            // built again once GameSkin has replaced the skin whose textures they copy, and the
+            // single-line copies of the old styles are dropped with them.
             if (wrap != null && stylesSkin == GUI.skin) return;
             stylesSkin = GUI.skin;
+            singleLine.Clear();
             wrap = new GUIStyle(GUI.skin.label) { wordWrap = true };
             // One point smaller than the skin's label font, but never below 10.
             small = new GUIStyle(wrap) { fontSize = Mathf.Max(10, GUI.skin.label.fontSize - 1) };
