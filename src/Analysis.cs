@@ -10,15 +10,10 @@ using System.Collections.Generic;
 
 namespace RouteOptimizer
 {
-    /// <summary>
-    /// Why a delivery-starved slot is empty. The census names some causes by what it sees (a full
-    /// station, room for more, no assignment, a manual collector switch); those names stand for the
-    /// same values as the ones the advice is written for.
-    /// </summary>
+    /// <summary>Why a delivery-starved slot is empty.</summary>
     public enum DryCause
     {
         MakeMore, RaiseMax, TripTooLong, NotDispatched, MoreShips, CollectorsOff, DeliverySlow,
-        RoomForMore = RaiseMax, StationFull = TripTooLong, AssignmentNotMade = NotDispatched, Manual = CollectorsOff,
     }
 
     /// <summary>What bounds a supplier's shipping: not known yet, its throughput, or its ILS.</summary>

@@ -618,7 +618,7 @@ namespace RouteOptimizer
                     supply.TryGetValue(st.itemId, out var supAg);
                     // Causes are tried in order, and the first match wins. First, no shippable
                     // supply anywhere. Next, no room for a full vessel load. Next, nothing
-                    // ordered: Manual when collOff holds and some collector has the item to ship.
+                    // ordered: CollectorsOff when collOff holds and some collector has the item to ship.
                     // Next, no idle vessel at this station. Otherwise, delivery is on its way but
                     // slow.
                     DryCause cause;
@@ -630,12 +630,12 @@ namespace RouteOptimizer
                     {
                         // Example: max 5000, count 20, 4000 ordered and 1000 items per vessel
                         // leave 980 free, less than one load. A MaxSlotFor result of int.MaxValue
-                        // makes this RoomForMore rather than StationFull.
-                        cause = st.max >= MaxSlotFor(sc) ? DryCause.StationFull : DryCause.RoomForMore;
+                        // makes this RaiseMax rather than TripTooLong.
+                        cause = st.max >= MaxSlotFor(sc) ? DryCause.TripTooLong : DryCause.RaiseMax;
                     }
                     else if (inflight == 0)
                     {
-                        cause = collOff && supAg.CollectorShippable > 0 ? DryCause.Manual : DryCause.AssignmentNotMade;
+                        cause = collOff && supAg.CollectorShippable > 0 ? DryCause.CollectorsOff : DryCause.NotDispatched;
                     }
                     else if (sc.idleShipCount == 0)
                     {
@@ -754,8 +754,8 @@ namespace RouteOptimizer
             }
             cap = int.MaxValue;
             // Any exception while looking up the station's entity or prototype leaves the cap at
-            // int.MaxValue. A dry slot with no room then counts as RoomForMore rather than
-            // StationFull.
+            // int.MaxValue. A dry slot with no room then counts as RaiseMax rather than
+            // TripTooLong.
             try
             {
                 var factory = GameMain.galaxy.PlanetById(sc.planetId)?.factory;
@@ -1160,9 +1160,9 @@ namespace RouteOptimizer
             }
             // Busiest suppliers come first.
             advice.Planets.Sort((a, b) => b.AllShipsOutPct.CompareTo(a.AllShipsOutPct));
-            // True when more than half of the starved slots have StationFull as their main cause.
+            // True when more than half of the starved slots have TripTooLong as their main cause.
             // Example: 3 of 5 slots gives 6 > 5.
-            advice.MostlyTripTooLong = starved.Count(s => Array.IndexOf(s.Cause, s.Cause.Max()) == (int)DryCause.StationFull) * 2 > starved.Count;
+            advice.MostlyTripTooLong = starved.Count(s => Array.IndexOf(s.Cause, s.Cause.Max()) == (int)DryCause.TripTooLong) * 2 > starved.Count;
             return advice;
         }
 
