@@ -288,10 +288,10 @@ namespace RouteOptimizer
                 }
                 if (pass == 0)
                 {
-                    // A new sample starts no sooner than 60 ticks after the previous one
+                    // A new sample starts no sooner than SampleTicks ticks after the previous one
                     // completed. A sample already spread over several frames continues regardless
                     // of this gap.
-                    if (lastSampleTick >= 0 && tick - lastSampleTick < 60)
+                    if (lastSampleTick >= 0 && tick - lastSampleTick < SampleTicks)
                     {
                         return;
                     }
@@ -851,10 +851,10 @@ namespace RouteOptimizer
                     DryPct = pct, DemandSlots = grp.Count(),
                     SlotsDry10 = grp.Count(s => s.Dry >= s.Samples * StarvedShare),
                 };
-                var cause = new long[7];
+                var cause = new long[DryCauses.Count];
                 foreach (var s in grp)
                 {
-                    for (int n = 0; n < 7; n++)
+                    for (int n = 0; n < DryCauses.Count; n++)
                     {
                         cause[n] += s.Cause[n];
                     }
@@ -862,7 +862,7 @@ namespace RouteOptimizer
                 // The main cause is the one with the most dry samples. Ties go to the lower
                 // DryCause index, and with no dry samples it is index 0.
                 row.MainCause = (DryCause)Array.IndexOf(cause, cause.Max());
-                for (int n = 0; n < 7; n++)
+                for (int n = 0; n < DryCauses.Count; n++)
                 {
                     // DemandStation records one cause for every dry sample, so these shares add up
                     // to 100 whenever the item had dry samples.
@@ -984,7 +984,7 @@ namespace RouteOptimizer
                 DryPct = 100.0 * group.Average(s => (double)s.Dry / s.Samples),
                 NotPrioritize = group.Count(s => s.Priority == ERemoteRoutePriority.Ignore),
             };
-            var cause = new long[7];
+            var cause = new long[DryCauses.Count];
             var sources = new Dictionary<int, int>();
             // Slots are listed by station id. Slots flagged CollectorsOff in their last sample are
             // listed a second time, so the collectors-off marking can find them.
@@ -999,7 +999,7 @@ namespace RouteOptimizer
             }
             foreach (var s in group)
             {
-                for (int n = 0; n < 7; n++)
+                for (int n = 0; n < DryCauses.Count; n++)
                 {
                     cause[n] += s.Cause[n];
                 }
@@ -2036,7 +2036,7 @@ namespace RouteOptimizer
             public ERemoteRoutePriority Priority;
             public Dictionary<int, int> Sources; // source planet id -> vessels seen bringing the item
             public bool CollectorsOff;           // a switched-off collector on this planet, this sample
-            public readonly int[] Cause = new int[7]; // indexed by DryCause
+            public readonly int[] Cause = new int[DryCauses.Count]; // indexed by DryCause
         }
 
         /// <summary>
