@@ -689,18 +689,18 @@ namespace RouteOptimizer
                 ss.Sources ??= new Dictionary<int, int>();
                 ss.Sources.TryGetValue(from.planetId, out int have);
                 ss.Sources[from.planetId] = have + 1;
-                if (suppliers.TryGetValue(((long)from.planetId << 20) | (uint)itemId, out var ss2))
+                if (suppliers.TryGetValue(((long)from.planetId << 20) | (uint)itemId, out var sup))
                 {
                     // OwnTrips counts vessels belonging to the supplying station; FetchedTrips
                     // counts vessels sent out by the demanding station.
-                    if (from == sc) ss2.OwnTrips++; else ss2.FetchedTrips++;
+                    if (from == sc) sup.OwnTrips++; else sup.FetchedTrips++;
                     // Distance is summed only for trips between different planets. Same-planet
                     // trips still count as trips, but not toward DistTrips.
                     double ly = from.planetId != onto.planetId ? Ly(GameMain.galaxy, from.planetId, onto.planetId) : double.NaN;
                     if (!double.IsNaN(ly))
                     {
-                        ss2.DistLySum += ly;
-                        ss2.DistTrips++;
+                        sup.DistLySum += ly;
+                        sup.DistTrips++;
                     }
                 }
             }
@@ -803,7 +803,7 @@ namespace RouteOptimizer
             double minutes = tick > lastReportTick ? (tick - lastReportTick) / 3600.0 : 0;
 
             // Supply slots per item: stock, capacity, station count and shippable count.
-            var shipping = new Dictionary<int, (long Out, long In, int Collectors, int Supply)>();
+            var shipping = new Dictionary<int, (long Count, long Max, int Stations, int Shippable)>();
             int shipCarries = GameMain.history.logisticShipCarries;
             var pool = gt.stationPool;
             // This scan reads the current stock of every station in the pool with a remote supply
@@ -823,20 +823,18 @@ namespace RouteOptimizer
                         continue;
                     }
                     shipping.TryGetValue(st.itemId, out var cur);
-                    // Per item, the summed count goes into Out and the summed max into In; each
-                    // supply slot adds one to Collectors and, when shippable, one to Supply.
-                    shipping[st.itemId] = (cur.Out + st.count, cur.In + st.max,
-                        cur.Collectors + 1, cur.Supply + (Shippable(st, minLoad) ? 1 : 0));
+                    // Per item, the summed count goes into Count and the summed max into Max; each
+                    // supply slot adds one to Stations and, when shippable, one to Shippable.
+                    shipping[st.itemId] = (cur.Count + st.count, cur.Max + st.max,
+                        cur.Stations + 1, cur.Shippable + (Shippable(st, minLoad) ? 1 : 0));
                 }
             }
 
             // Item shortages.
             foreach (var grp in slots.Values.Where(s => s.Samples > 0).GroupBy(s => s.ItemId))
             {
-                // Here samples shadows the window sample count and holds the summed samples of
-                // this item's slots.
-                long samples = grp.Sum(s => s.Samples), dry = grp.Sum(s => s.Dry);
-                double pct = samples == 0 ? 0 : 100.0 * dry / samples;
+                long slotSamples = grp.Sum(s => s.Samples), dry = grp.Sum(s => s.Dry);
+                double pct = slotSamples == 0 ? 0 : 100.0 * dry / slotSamples;
                 // An item is listed when at least 1% of its slot samples were dry, or when at
                 // least one of its slots is starved. Example: 10 slots with 60 samples each and 5
                 // dry samples in all give 0.83%, so the item is listed only if one slot alone
@@ -874,11 +872,11 @@ namespace RouteOptimizer
                     row.ProducedPerMin = Rate(produced, lastProduced, grp.Key, minutes);
                     row.ConsumedPerMin = Rate(consumed, lastConsumed, grp.Key, minutes);
                 }
-                if (shipping.TryGetValue(grp.Key, out var sh) && sh.In > 0)
+                if (shipping.TryGetValue(grp.Key, out var sh) && sh.Max > 0)
                 {
-                    row.SupplyFillPct = 100.0 * sh.Out / sh.In;
-                    row.SupplyStations = sh.Collectors;
-                    row.SupplyShippable = sh.Supply;
+                    row.SupplyFillPct = 100.0 * sh.Count / sh.Max;
+                    row.SupplyStations = sh.Stations;
+                    row.SupplyShippable = sh.Shippable;
                 }
                 report.Shortages.Add(row);
             }
@@ -930,7 +928,7 @@ namespace RouteOptimizer
         /// </summary>
         static Dictionary<int, Dictionary<int, SupplyPlanet>> ReadSupplyPlanets(GalacticTransport gt, HashSet<int> items)
         {
-            var d = new Dictionary<int, Dictionary<int, SupplyPlanet>>();
+            var byItem = new Dictionary<int, Dictionary<int, SupplyPlanet>>();
             var pool = gt.stationPool;
             int carry = GameMain.history.logisticShipCarries;
             for (int g = 1; g < gt.stationCursor && g < pool.Length; g++)
@@ -947,10 +945,10 @@ namespace RouteOptimizer
                     {
                         continue;
                     }
-                    if (!d.TryGetValue(st.itemId, out var planets))
+                    if (!byItem.TryGetValue(st.itemId, out var planets))
                     {
                         planets = new Dictionary<int, SupplyPlanet>();
-                        d[st.itemId] = planets;
+                        byItem[st.itemId] = planets;
                     }
                     if (!planets.TryGetValue(sc.planetId, out var sp))
                     {
@@ -970,7 +968,7 @@ namespace RouteOptimizer
                     }
                 }
             }
-            return d;
+            return byItem;
         }
 
         static PlanetAdvice BuildPlanetAdvice(int planetId, int item, List<SlotStat> group, GalaxyData galaxy,
@@ -1883,10 +1881,10 @@ namespace RouteOptimizer
             // Route keys pack the first astro id in the low 22 bits, the second in the next 22
             // bits, and the item from bit 44 up. Each enabled route is listed under both of its
             // ends.
-            var d = new Dictionary<(int, int), List<int>>();
+            var routes = new Dictionary<(int, int), List<int>>();
             if (gt.astro2astroRoutes == null)
             {
-                return d;
+                return routes;
             }
             foreach (var kv in gt.astro2astroRoutes)
             {
@@ -1901,10 +1899,10 @@ namespace RouteOptimizer
                 {
                     continue; // star-level routes
                 }
-                AddRoute(d, (a, item), b);
-                AddRoute(d, (b, item), a);
+                AddRoute(routes, (a, item), b);
+                AddRoute(routes, (b, item), a);
             }
-            return d;
+            return routes;
         }
 
         // Enabled routes whose item neither side supplies or asks for any more, or whose supply stayed empty.
