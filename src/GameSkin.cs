@@ -166,21 +166,21 @@ namespace RouteOptimizer
             skin.box.border = new RectOffset(2, 2, 2, 2);
 
             // Tick boxes as images: a ringed square, with a filled centre when ticked.
-            CheckOff = Make(16, 16, (x, top, w, h) => Edge1(x, top, w, h) ? Accent : FieldFill);
+            CheckOff = Make(16, 16, (x, top, w, h) => OnEdge(x, top, w, h) ? Accent : FieldFill);
             // The centre square is pixels 4–11 of 16, leaving a 3-pixel unfilled gap (1–3 and
             // 12–14) inside the ring.
             CheckOn = Make(16, 16, (x, top, w, h) =>
-                Edge1(x, top, w, h) ? Accent :
+                OnEdge(x, top, w, h) ? Accent :
                 x >= 4 && x <= 11 && top >= 4 && top <= 11 ? Accent : FieldFill);
             Check = new GUIStyle(skin.label) { imagePosition = ImagePosition.ImageLeft,
                 alignment = TextAnchor.MiddleLeft, padding = new RectOffset(0, 4, 3, 3) };
             Check.hover.textColor = Color.white;
 
             // A dark, narrow scroll bar with no arrow buttons.
-            var hall = skin.verticalScrollbar;
-            hall.normal.background = Make(4, 4, (x, top, w, h) => FieldFill);
-            hall.fixedWidth = 10;
-            hall.border = new RectOffset(0, 0, 0, 0);
+            var scrollbar = skin.verticalScrollbar;
+            scrollbar.normal.background = Make(4, 4, (x, top, w, h) => FieldFill);
+            scrollbar.fixedWidth = 10;
+            scrollbar.border = new RectOffset(0, 0, 0, 0);
             skin.verticalScrollbarThumb.normal.background = Boxed(ButtonHover, Edge);
             skin.verticalScrollbarThumb.fixedWidth = 10;
             skin.verticalScrollbarThumb.border = new RectOffset(2, 2, 2, 2);
@@ -189,7 +189,7 @@ namespace RouteOptimizer
             skin.scrollView.normal.background = null;
         }
 
-        private static bool Edge1(int x, int top, int w, int h) { return x == 0 || x == w - 1 || top == 0 || top == h - 1; }
+        private static bool OnEdge(int x, int top, int w, int h) { return x == 0 || x == w - 1 || top == 0 || top == h - 1; }
 
         /// <summary>GUILayout.Toggle drawn with our tick box images. Returns the post-click value the
         /// way GUILayout.Toggle does.</summary>
@@ -330,7 +330,7 @@ namespace RouteOptimizer
         /// <summary>An 8x8 fill with a one-pixel border, used nine-sliced.</summary>
         private static Texture2D Boxed(Color fill, Color edge)
         {
-            return Make(8, 8, (x, top, w, h) => Edge1(x, top, w, h) ? edge : fill);
+            return Make(8, 8, (x, top, w, h) => OnEdge(x, top, w, h) ? edge : fill);
         }
 
         private static Texture2D Make(int w, int h, System.Func<int, int, int, int, Color> colorAt)
