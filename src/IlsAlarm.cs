@@ -38,7 +38,7 @@ namespace RouteOptimizer
 		/// <summary>
 		/// Starts at the same 10 minutes as a fix's quiet.
 		/// </summary>
-		public static float SnoozeMinutes = IlsAlarm.FixQuietMinutes;
+		public static float SnoozeMinutes = FixQuietMinutes;
 
 		// Fixing an item's ILS supply (routes, local logic, or switching collectors off) quiets
 		// the alarm for that item this long, from the moment the change is made.
@@ -95,7 +95,7 @@ namespace RouteOptimizer
 			PlanetThresholdPct = 25.0;
 			HoldWindows = 2;
 			PlaySound = true;
-			SnoozeMinutes = IlsAlarm.FixQuietMinutes;
+			SnoozeMinutes = FixQuietMinutes;
 			IgnoredItems.Clear();
 		}
 
@@ -187,11 +187,11 @@ namespace RouteOptimizer
 			StarvedPlanets.Clear();
 			foreach (var s in over)
 			{
-				var been = report.Planets.Where(p => p.ItemId == s.ItemId)
+				var planets = report.Planets.Where(p => p.ItemId == s.ItemId)
 					.OrderByDescending(p => p.DryPct).ToList();
 				// An item that is over only through the star-wide rule may have no planet rows,
 				// and then gets no entry.
-				if (been.Count > 0) StarvedPlanets[s.ItemId] = been;
+				if (planets.Count > 0) StarvedPlanets[s.ItemId] = planets;
 			}
 
 			if (over.Count == 0)
