@@ -436,8 +436,8 @@ namespace RouteOptimizer
 			{
 				int c = r.ReadInt32();
 				for (int i = 0; i < c; i++) CollectorsOffIls.Add((r.ReadInt32(), r.ReadInt32(), r.ReadInt32()));
-				int v = r.ReadInt32();
-				for (int i = 0; i < v; i++) CollectorsOffPlanets.Add((r.ReadInt32(), r.ReadInt32()));
+				int cp = r.ReadInt32();
+				for (int i = 0; i < cp; i++) CollectorsOffPlanets.Add((r.ReadInt32(), r.ReadInt32()));
 			}
 			if (version >= 5)
 			{
