@@ -799,14 +799,14 @@ namespace RouteOptimizer
                 // room, and finally no saturated supplier.
                 if (saturated.Count > 0)
                 {
-                    string names = L.T("Short of shipping capacity (ships all out half the time or more while stock stays 80%+ full): ",
+                    string heading = L.T("Short of shipping capacity (ships all out half the time or more while stock stays 80%+ full): ",
                         "运力不足（至少一半时间运输船全部外出，而库存保持 80% 以上）：");
-                    string list = string.Join(L.T(", ", "，"), saturated.Take(8)
+                    string names = string.Join(L.T(", ", "，"), saturated.Take(8)
                         .Select(p => string.Format(CultureInfo.InvariantCulture,
                             L.T("{0} ({1}, {2:0}% full, ships all out {3:0}%)",
                                 "{0}（{1}，{2:0}% 满，运输船全部外出 {3:0}%）"),
                             IlsCensus.PlanetName(p.PlanetId), IlsCensus.StationsText(p.Stations, p.Collectors), p.FillPct, p.AllShipsOutPct)));
-                    GUILayout.Label(names + list
+                    GUILayout.Label(heading + names
                         + L.T(". More " + item.Name + " supply ILS there would ship more. "
                         + justWaiting + "/" + advice.Planets.Count + " supplier planets still have idle ships.",
                             "。在那里增加 " + item.Name + " 供应站可以运出更多。"
@@ -988,24 +988,24 @@ namespace RouteOptimizer
                     {
                         // Ticked planets and ids are copied at confirm time so the queued work
                         // does not depend on this frame's list.
-                        var to = chosen.ToList();
-                        int consumer = p.PlanetId, it = p.ItemId;
+                        var suppliers = chosen.ToList();
+                        int consumer = p.PlanetId, itemId = p.ItemId;
                         IlsActions.Queue(() =>
                         {
-                            int created = IlsActions.AddRoutes(consumer, to, it);
+                            int created = IlsActions.AddRoutes(consumer, suppliers, itemId);
                             // Marks the new routes on the current report, so they show as set
                             // before the next census.
                             foreach (SupplyOption o in p.Options)
-                                if (to.Contains(o.PlanetId)) o.RouteSet = true;
+                                if (suppliers.Contains(o.PlanetId)) o.RouteSet = true;
                             // AddRoutes reporting zero or less is read as all the routes already
                             // existing.
                             ShowResult(created <= 0
                                 ? L.T("Those " + item.Name + " routes for " + planet + " already existed.",
                                     planet + " 的这些 " + item.Name + " 航线已存在。")
                                 : L.T(created + " " + item.Name + " route" + (created == 1 ? "" : "s")
-                                + " set up for " + planet + ": " + string.Join(", ", to.Select(IlsCensus.PlanetName))
+                                + " set up for " + planet + ": " + string.Join(", ", suppliers.Select(IlsCensus.PlanetName))
                                 + ". They show in the game's route screen.",
-                                    "已为 " + planet + " 设置 " + created + " 条 " + item.Name + " 航线：" + string.Join("，", to.Select(IlsCensus.PlanetName))
+                                    "已为 " + planet + " 设置 " + created + " 条 " + item.Name + " 航线：" + string.Join("，", suppliers.Select(IlsCensus.PlanetName))
                                     + "。可在游戏的航线界面中查看。"));
                         });
                     });
@@ -1032,7 +1032,7 @@ namespace RouteOptimizer
             if (p.CollectorsOff.Count == 0) return;
             int count = p.CollectorsOff.Count;
             // Three wordings: the only starved ILS, all of them, or some of them.
-            string title = count == p.StarvedSlots
+            string summary = count == p.StarvedSlots
                 ? (count == 1 ? L.T("The starved ILS has Orbital Collector switched off", "这个断供的站关闭了轨道采集器")
                               : L.T("All " + count + " starved ILS have Orbital Collector switched off",
                                 "全部 " + count + " 个断供的站都关闭了轨道采集器"))
@@ -1094,7 +1094,7 @@ namespace RouteOptimizer
             // Iterates a sorted copy, so Unmark can remove from the set inside the loop and rows
             // keep a stable order.
             foreach ((int planetId, int itemId) key in
-                IlsActions.CollectorsOffPlanets.OrderBy(k => k.Item1).ThenBy(k => k.Item2).ToList())
+                IlsActions.CollectorsOffPlanets.OrderBy(k => k.planet).ThenBy(k => k.item).ToList())
             {
                 int left;
                 // TryGetValue leaves 0 when the report has no count for this mark.
@@ -1107,13 +1107,13 @@ namespace RouteOptimizer
                     IlsActions.CollectorsOffPlanets.Remove(key);
                 GUILayout.EndHorizontal();
             }
-            foreach ((int, int, int) mark in
-                IlsActions.CollectorsOffIls.OrderBy(k => k.Item1).ThenBy(k => k.Item2).ToList())
+            foreach ((int planet, int station, int item) mark in
+                IlsActions.CollectorsOffIls.OrderBy(k => k.planet).ThenBy(k => k.station).ToList())
             {
                 GUILayout.BeginHorizontal();
-                GUILayout.Label(L.T(IlsCensus.PlanetName(mark.Item1) + " ILS #" + mark.Item1 + "-" + mark.Item2 + ", "
-                    + IlsCensus.ItemName(mark.Item3),
-                    IlsCensus.PlanetName(mark.Item1) + " 站 #" + mark.Item1 + "-" + mark.Item2 + "，" + IlsCensus.ItemName(mark.Item3)), small);
+                GUILayout.Label(L.T(IlsCensus.PlanetName(mark.planet) + " ILS #" + mark.planet + "-" + mark.station + ", "
+                    + IlsCensus.ItemName(mark.item),
+                    IlsCensus.PlanetName(mark.planet) + " 站 #" + mark.planet + "-" + mark.station + "，" + IlsCensus.ItemName(mark.item)), small);
                 if (GUILayout.Button(L.T("Unmark", "取消标记"), GUILayout.ExpandWidth(false)))
                     IlsActions.CollectorsOffIls.Remove(mark);
                 GUILayout.EndHorizontal();
