@@ -980,10 +980,10 @@ namespace RouteOptimizer
                 string key = $"routes:{p.PlanetId}:{p.ItemId}";
                 ConfirmButton(buttonText, key,
                     L.T("Create " + item.Name + " routes between " + planet + " and " + names + "? "
-                    + "They appear in the game's route screen with the comment \"" + "Added by Route Optimizer" + "\" "
+                    + "They appear in the game's route screen with the comment \"" + IlsActions.RouteComment + "\" "
                     + "and can be removed there or with \"Remove routes added by Route Optimizer\" below.",
                         "在 " + planet + " 与 " + names + " 之间创建 " + item.Name + " 航线？"
-                        + "它们会出现在游戏的航线界面中，备注为“" + "Added by Route Optimizer" + "”，可在那里删除，或用下方的“移除 Route Optimizer 添加的航线”删除。"),
+                        + "它们会出现在游戏的航线界面中，备注为“" + IlsActions.RouteComment + "”，可在那里删除，或用下方的“移除 Route Optimizer 添加的航线”删除。"),
                     L.T("Create routes", "创建航线"), () =>
                     {
                         // Ticked planets and ids are copied at confirm time so the queued work
@@ -1319,7 +1319,7 @@ namespace RouteOptimizer
             // round trip at the fixed figures given to RoundTripSeconds.
             GUILayout.Label(use && h != null
                 ? string.Format(CultureInfo.InvariantCulture, L.T("now: vessel {0:#,0} m/s, warp {1:#,0} m/s; 10 LY round trip about {2:0} s", "当前：运输船 {0:#,0} 米/秒，曲速 {1:#,0} 米/秒；10 光年往返约 {2:0} 秒"), h.logisticShipSailSpeedModified, h.logisticShipWarpSpeedModified, IlsCensus.RoundTripSeconds(10))
-                : string.Format(CultureInfo.InvariantCulture, L.T("using level 84: 10 LY round trip about {0:0} s", "使用 84 级：10 光年往返约 {0:0} 秒"), IlsCensus.RoundTripSeconds(10, 25500, 5100000)), small,
+                : string.Format(CultureInfo.InvariantCulture, L.T("using level 84: 10 LY round trip about {0:0} s", "使用 84 级：10 光年往返约 {0:0} 秒"), IlsCensus.RoundTripSeconds(10, IlsCensus.RefSailSpeed, IlsCensus.RefWarpSpeed)), small,
                 GUILayout.ExpandWidth(false));
             GUILayout.FlexibleSpace();
             GUILayout.EndHorizontal();
