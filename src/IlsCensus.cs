@@ -618,9 +618,9 @@ namespace RouteOptimizer
                     supply.TryGetValue(st.itemId, out var supAg);
                     // Causes are tried in order, and the first match wins. First, no shippable
                     // supply anywhere. Next, no room for a full vessel load. Next, nothing
-                    // ordered: CollectorsOff when collOff holds and some collector has the item to ship.
-                    // Next, no idle vessel at this station. Otherwise, delivery is on its way but
-                    // slow.
+                    // ordered: CollectorsOff when collOff holds and some collector has the item to
+                    // ship. Next, no idle vessel at this station. Otherwise, delivery is on its way
+                    // but slow.
                     DryCause cause;
                     if (supAg == null || supAg.Shippable == 0)
                     {
